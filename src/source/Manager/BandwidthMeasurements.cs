@@ -1,0 +1,7 @@
+namespace ConsoleUtils
+{
+    public class BandwidthMeasurements {
+        public float uploadBPS;
+        public float downloadBPS;
+    }
+}
