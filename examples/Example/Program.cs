@@ -30,7 +30,7 @@ answered.WaitOne();
 
 string[] friends = { "2535405290000001", "2535405290000002", "2535405290000003" };
 ConsoleUtilsManager.ShowPeoplePickerUIAsync(user, "Pick a teammate", friends, new[] { "2535405290000002" }, 1, 2, op => {
-    Console.WriteLine($"People picked: {string.Join(", ", op.Value.Xuids)}");
+    Console.WriteLine(op.Value == null ? "People picker cancelled" : $"People picked: {string.Join(", ", op.Value.Xuids)}");
     answered.Set();
 });
 answered.WaitOne();
