@@ -190,7 +190,7 @@ namespace ConsoleUtils
             
             ActionAsyncOp op = new ActionAsyncOp(callback, ConsoleUtilsLog.LogCallbackException);
 
-            op = op.Validate(ConsoleUtilsPlugin.ShowMiniGuideWithCommandUIAsync((Int32)userid, command, ActionAsyncOp.GenericActionThunk, op.GetHandle()));
+            op = op.Validate(ConsoleUtilsPlugin.ShowMiniGuideWithCommandUIAsync(userid, command, ActionAsyncOp.GenericActionThunk, op.GetHandle()));
 
             return op;
         }
@@ -216,7 +216,7 @@ namespace ConsoleUtils
             
             ActionAsyncOp op = new ActionAsyncOp(callback, ConsoleUtilsLog.LogCallbackException);
 
-            op = op.Validate(ConsoleUtilsPlugin.ShowSendInvitesUIAsync((Int32)userid, OnSendInvitesClosingThunk, op.GetHandle()));
+            op = op.Validate(ConsoleUtilsPlugin.ShowSendInvitesUIAsync(userid, OnSendInvitesClosingThunk, op.GetHandle()));
 
             IsSendInvitesUp = op != null;
             return op;
