@@ -358,9 +358,7 @@ namespace ConsoleUtils
         public static UInt32 TitleIdInt() {
             if (m_titleidint == 0) {
 
-                string sint = TitleId();
-
-                m_titleidint = Convert.ToUInt32(sint);
+                m_titleidint = Convert.ToUInt32(TitleId());
             }
             return m_titleidint;
         }
